@@ -1271,13 +1271,18 @@ namespace Cyretix.As.Oib.Client.CustomExtensions
                     continue;
                 foreach (var table in machineSetup.Tables)
                 {
+                    if (table == null || table.ComponentLocationStates == null)
+                        continue;
                     var newComponentLocationStates = new List<ComponentLocationState>();                        
                     // Packaging units whose component no current recipe places are dropped from
                     // the result tables. This runs after the Initial rows are written, so the log
                     // still contains them.
                     foreach (var componentLocationState in table.ComponentLocationStates)
                     {
-                        // This reads PackagingUnit without the null check used for the log rows.
+                        // A location without a packaging unit places nothing, so it drops out
+                        // here as it is skipped for the log rows.
+                        if (componentLocationState == null || componentLocationState.PackagingUnit == null)
+                            continue;
                         if (string.IsNullOrEmpty(GetRefdes(componentLocationState.PackagingUnit.ComponentName)))
                         {
                             Log.Wrn("FILTERING unexpected packaging unit from reduced setup: PU: {0} Comp:{1}", componentLocationState.PackagingUnit.UID, componentLocationState.PackagingUnit.ComponentName);

@@ -6,6 +6,11 @@ using Cyretix.As.Oib.SiplacePro.Proxy.Architecture;
 namespace Cyretix.As.Oib.Client.CustomExtensions
 {
     /// <summary>
+    /// Handler of a band-wide changeover about to start.
+    /// </summary>
+    public delegate void LineChangeoverEvent(object sender, LineChangeoverEventArgs args);
+
+    /// <summary>
     /// Event Args for a band-wide changeover about to start.
     /// </summary>
     public class LineChangeoverEventArgs : EventArgs

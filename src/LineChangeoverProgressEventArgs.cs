@@ -7,6 +7,11 @@ using Cyretix.As.Oib.SiplacePro.Proxy.Business.Types;
 namespace Cyretix.As.Oib.Client.CustomExtensions
 {
     /// <summary>
+    /// Handler of the progress of a band-wide changeover.
+    /// </summary>
+    public delegate void LineChangeoverProgressEvent(object sender, LineChangeoverProgressEventArgs args);
+
+    /// <summary>
     /// Event Args for progress of a band-wide changeover.
     /// </summary>
     public class LineChangeoverProgressEventArgs : EventArgs

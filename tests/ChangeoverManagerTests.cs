@@ -38,7 +38,7 @@ namespace Tests
             {
                 world.Download(world.ElementA, "JobA2");
                 Assert.True(LineWorld.WaitFor(() => world.Progress.Any(progress => progress.StationProgressess[0].ExpectsNewSetupActiveEvent)));
-                Assert.False(world.Progress.Any(progress => progress.StationProgressess[1].ExpectsNewSetupActiveEvent));
+                Assert.DoesNotContain(world.Progress, progress => progress.StationProgressess[1].ExpectsNewSetupActiveEvent);
                 Assert.Null(world.Changeover);
             }
         }

@@ -200,7 +200,10 @@ namespace Tests
             return stationSetup;
         }
 
-        private static Table TapeTable(params Component[] components)
+        /// <summary>
+        /// A table whose track 1 holds a tape feeder with a reserve for each component (or none).
+        /// </summary>
+        public static Table TapeTable(params Component[] components)
         {
             var feeder = new TapeFeeder();
             foreach (var component in components)

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using Cyretix.As.Oib.Client.CustomExtensions;
 using Cyretix.As.Oib.SiplacePro.Proxy.Business.Objects;
 using Xunit;
@@ -11,19 +12,8 @@ namespace Tests
         [Fact]
         public void StationSetupIndexKeysEveryReserveKindAndSkipsBulkFeeders()
         {
-            var c = new Component[9];
-            for (int i = 1; i < c.Length; i++)
-            {
-                c[i] = LineWorld.NewComponent(i);
-            }
-            var table = new Table();
-            var tape = new TapeFeeder();
-            foreach (var component in new[] { c[1], null, c[2] })
-            {
-                var fixedReserve = new TapeFixedReserve();
-                tape.Type.TapeFixedReserves.Add(fixedReserve);
-                tape.TapeReserves.Add(fixedReserve, new TapeReserve { Component = component });
-            }
+            var c = Enumerable.Range(0, 9).Select(LineWorld.NewComponent).ToArray();
+            var table = LineWorld.TapeTable(c[1], null, c[2]);
             var linear = new LinearFeeder();
             var linearFixedReserve = new LinearFixedReserve();
             linear.Type.LinearFixedReserves.Add(linearFixedReserve);
@@ -35,7 +25,6 @@ namespace Tests
             matrixTray.Tower1Carriers.Add(Carrier(c[6]));
             matrixTray.Tower2Carriers.Add(Carrier(c[7]));
             matrixTray.Tower2Carriers.Add(Carrier(c[8]));
-            table.TrackAreas.Add(10, new TrackArea { StartTrack = 10, Feeder = tape });
             table.TrackAreas.Add(20, new TrackArea { StartTrack = 20, Feeder = linear });
             table.TrackAreas.Add(30, new TrackArea { StartTrack = 30, Feeder = tray });
             table.TrackAreas.Add(40, new TrackArea { StartTrack = 40, Feeder = matrixTray });
@@ -48,7 +37,7 @@ namespace Tests
 
             var expected = new Dictionary<string, int>
             {
-                { "3_10_1_0_0", 101 }, { "3_10_3_0_0", 102 }, { "3_20_1_0_0", 103 }, { "3_30_1_0_1", 104 },
+                { "3_1_1_0_0", 101 }, { "3_1_3_0_0", 102 }, { "3_20_1_0_0", 103 }, { "3_30_1_0_1", 104 },
                 { "3_30_2_0_2", 105 }, { "3_40_1_1_1", 106 }, { "3_40_1_2_1", 107 }, { "3_40_1_2_2", 108 }
             };
             Assert.Equal(expected, SetupHelper.GetStationSetupIndex(stationSetup));
@@ -57,17 +46,8 @@ namespace Tests
         [Fact]
         public void SetupIndexesFromRecipesHoldOnlyComponentsThatArePlaced()
         {
-            var c = new Component[7];
-            var table = new Table();
-            var tape = new TapeFeeder();
-            table.TrackAreas.Add(1, new TrackArea { StartTrack = 1, Feeder = tape });
-            for (int i = 1; i < c.Length; i++)
-            {
-                c[i] = LineWorld.NewComponent(i);
-                var fixedReserve = new TapeFixedReserve();
-                tape.Type.TapeFixedReserves.Add(fixedReserve);
-                tape.TapeReserves.Add(fixedReserve, new TapeReserve { Component = c[i] });
-            }
+            var c = Enumerable.Range(0, 7).Select(LineWorld.NewComponent).ToArray();
+            var table = LineWorld.TapeTable(c[1], c[2], c[3], c[4], c[5], c[6]);
             var station = new Station { OID = 7 };
             var setup = new Setup { Line = new Line() };
             setup.Line.StationInLines.Add(new StationInLine { Station = station });

@@ -64,7 +64,7 @@ namespace Cyretix.As.Oib.Client.CustomExtensions
         private readonly Timer _timer;
         /// <summary>
         /// Download that started the changeover still in progress on each conveyor, or null if
-        /// none. OnTimer clears both together once every station has reported.
+        /// none. OnTimer clears the ones it handled once every station has reported.
         /// </summary>
         private RecipeSecifiedForStationEventArgs _recipeSecifiedForStationEventArgsInProgressRight;
         private RecipeSecifiedForStationEventArgs _recipeSecifiedForStationEventArgsInProgressLeft;
@@ -864,18 +864,23 @@ namespace Cyretix.As.Oib.Client.CustomExtensions
                         // gathered and no files are written.
                         if (allReceived)
                         {
+                            // A download arriving on the event thread while this data is built and
+                            // sent starts the next changeover, so only the downloads taken here are
+                            // cleared below.
+                            var inProgressRight = _recipeSecifiedForStationEventArgsInProgressRight;
+                            var inProgressLeft = _recipeSecifiedForStationEventArgsInProgressLeft;
                             //We have new setups and want to send the Changeover Event here
                             if (LineChangeover != null)
                             {
                                 //Pack both conveyor infos into one list. It will be analysed than later.
                                 var recipeSecifiedForStationEventArgsInProgressList = new List<RecipeSecifiedForStationEventArgs>();
-                                if (_recipeSecifiedForStationEventArgsInProgressRight != null)
+                                if (inProgressRight != null)
                                 {
-                                    recipeSecifiedForStationEventArgsInProgressList.Add(_recipeSecifiedForStationEventArgsInProgressRight);
+                                    recipeSecifiedForStationEventArgsInProgressList.Add(inProgressRight);
                                 }
-                                if (_recipeSecifiedForStationEventArgsInProgressLeft != null)
+                                if (inProgressLeft != null)
                                 {
-                                    recipeSecifiedForStationEventArgsInProgressList.Add(_recipeSecifiedForStationEventArgsInProgressLeft);
+                                    recipeSecifiedForStationEventArgsInProgressList.Add(inProgressLeft);
                                 }
                                 //Generate all required data
                                 LineChangeoverEventArgs lineProductionData = GetLineProductionData(recipeSecifiedForStationEventArgsInProgressList);
@@ -892,8 +897,8 @@ namespace Cyretix.As.Oib.Client.CustomExtensions
 
                                 Log.Inf("Changeover Manager: Successfully sent event for the current line production data.");
                             }
-                            _recipeSecifiedForStationEventArgsInProgressRight = null;
-                            _recipeSecifiedForStationEventArgsInProgressLeft = null;
+                            Interlocked.CompareExchange(ref _recipeSecifiedForStationEventArgsInProgressRight, null, inProgressRight);
+                            Interlocked.CompareExchange(ref _recipeSecifiedForStationEventArgsInProgressLeft, null, inProgressLeft);
                         }
 
                     }
@@ -1031,7 +1036,9 @@ namespace Cyretix.As.Oib.Client.CustomExtensions
                 changeoverLog += string.Format(
                                                @"Time,State,Station,Location,Track,Tower,Level,Division,Component,Refdes,Packaging1,Packaging2,Packaging3"+ Environment.NewLine);
                 //Generate a list of all components from both recipies
-                _lastChangeoverComponentNameRefMap = new Dictionary<string, Dictionary<string, int>>();
+                // The map is filled before it replaces the last one, so a material move handled
+                // meanwhile on the event thread reads a complete map.
+                var componentNameRefMap = new Dictionary<string, Dictionary<string, int>>();
                 var recipes = new List<Recipe>();
                 if (result.ConveyorInfoRight != null && result.ConveyorInfoRight.Recipe != null)
                     recipes.Add(result.ConveyorInfoRight.Recipe);
@@ -1048,9 +1055,10 @@ namespace Cyretix.As.Oib.Client.CustomExtensions
                     {
                         //Required to support dual lane machine setups that can work with one lane if the second conveyor controls another task (WPH)
                         if (null != lineJobBoardElement)
-                            AnalysePlacementPositions(lineJobBoardElement.BoardSideProduced == BoardSideType.Top ? lineJobBoardElement.Board.TopSide : lineJobBoardElement.Board.BottomSide, _lastChangeoverComponentNameRefMap);
+                            AnalysePlacementPositions(lineJobBoardElement.BoardSideProduced == BoardSideType.Top ? lineJobBoardElement.Board.TopSide : lineJobBoardElement.Board.BottomSide, componentNameRefMap);
                     }
                 }
+                _lastChangeoverComponentNameRefMap = componentNameRefMap;
 
                 //Generate a machine material map
                 var setup = recipeSecifiedForStationEventArgsInProgressList[0].ProductionScheduleElement.Recipe.Setup;
@@ -1409,9 +1417,12 @@ namespace Cyretix.As.Oib.Client.CustomExtensions
 
         public void Dispose()
         {
-            // Only the timer is freed. The event handlers attached in the constructor stay
-            // attached.
+            // The timer is freed and the event handlers attached in the constructor are
+            // detached, so a disposed manager handles no more events.
             DisposeHelper.Free(_timer);
+            _oibSpiEvents.RecipeSecifiedForStation -= OibSpiEventsRecipeSecifiedForStation;
+            _oibSetupCenterEvents.NewSetupActive -= OibSetupCenterEventsNewSetupActive;
+            _oibSetupCenterEvents.MaterialMoved -= OibSetupCenterEventsMaterialMoved;
         }
 
         #endregion

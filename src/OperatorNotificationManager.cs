@@ -228,12 +228,12 @@ namespace Cyretix.As.Oib.Client.CustomExtensions
                 return;
             }
 
-            // Send message to first station.
+            // Send message to first station; it tells of the stop only when one was issued.
             if (this._oibDisplayServiceAccess != null)
             {
                 var result = this._oibDisplayServiceAccess.DisplayServiceSession.SendMessageByStationPath(
                     this._firstStationFullPath,
-                    "Die erste Station wurde gestoppt, da beim Ermittlen der Auslassinformationen ein Fehler aufgetreten ist:\r" + errorText,
+                    (this._isEnabledVihDataRejectedStationStop ? "Die erste Station wurde gestoppt, da beim Ermittlen der Auslassinformationen ein Fehler aufgetreten ist:\r" : "Beim Ermitteln der Auslassinformationen ist ein Fehler aufgetreten:\r") + errorText,
                     string.Empty,
                     AcknowledgementType.WindowOnly);
                 foreach (var msg in result.DeliveryDetails)

@@ -120,7 +120,7 @@ namespace Cyretix.As.Oib.Client.CustomExtensions
         /// <returns>TRUE if any barcode fiducial has been found.</returns>
         private bool AnalyseSubPanelForBarcodeFiducials(PanelMatrix panelMatrix)
         {
-            if (panelMatrix == null)
+            if (panelMatrix == null || panelMatrix.Panel == null)
             {
                 return false;
             }

@@ -47,7 +47,7 @@ namespace Tests
         public void DownloadOfNewLineJobRaisesChangeoverOnceChangedStationsReport()
         {
             var world = new LineWorld();
-            using (world.CreateManager())
+            using (var manager = world.CreateManager())
             {
                 world.Download(world.ElementB, "JobB");
                 Assert.True(world.Progress.Last().ChangeoverInProgressRight && world.Progress.Last().ChangeoverInProgressLeft);
@@ -91,6 +91,11 @@ namespace Tests
                     LineJobGuid = "JobOther"
                 });
                 Assert.Equal(progressEvents, world.Progress.Count);
+
+                // A download that arrives while a changeover is sent starts the next changeover.
+                manager.LineChangeover += (sender, args) => { if (args.ConveyorInfoRight.LineJobGuid == "JobB2-R") world.Download(world.ElementB, "JobB3"); };
+                world.Download(world.ElementB, "JobB2");
+                Assert.True(LineWorld.WaitFor(() => world.Changeover.ConveyorInfoRight.LineJobGuid == "JobB3-R"));
             }
         }
 

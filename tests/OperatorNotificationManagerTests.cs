@@ -39,6 +39,7 @@ namespace Tests
             WithSetting("OnVIHDataRejected.StationStop", "false", () => world.CreateNotifications().VihDataRejected("Error 2"));
             Assert.Single(world.LineControl.LineControlSession.Stops);
             Assert.EndsWith("Error 2", world.Display.DisplayServiceSession.Messages.Last().Text);
+            Assert.DoesNotContain("gestoppt", world.Display.DisplayServiceSession.Messages.Last().Text);
 
             WithSetting("OnVIHDataRejected.ShowMessage", "false", () => world.CreateNotifications().VihDataRejected("Error 3"));
             Assert.Equal(2, world.LineControl.LineControlSession.Stops.Count);

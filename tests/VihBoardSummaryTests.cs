@@ -11,7 +11,7 @@ namespace Tests
         public void SummaryListsCircuitsOfProducedSideAndEveryPanelPosition()
         {
             // Top side with two panel positions (rows), each holding a child matrix of two
-            // positions, and a child matrix whose only placement is omitted.
+            // positions, and a child matrix whose only placement is omitted; a matrix without a panel.
             var component = LineWorld.NewComponent(1);
             var inner = Matrix(1, 2, LineWorld.Placements(component), "a", "b");
             var empty = Matrix(1, 1, LineWorld.Placements(component), "x");
@@ -22,6 +22,7 @@ namespace Tests
             var recipe = LineWorld.NewRecipe("Recipe", LineWorld.Placements(component), null);
             Board board = recipe.BoardElements[0].Board;
             board.TopSide.ChildPanels.Add("Outer", outer);
+            board.TopSide.ChildPanels.Add("NoPanel", new PanelMatrix { Rows = 1, Columns = 1 });
             inner.Panel.BarcodeFiducial = new BarcodeFiducial();
 
             var summary = new VihBoardSummary(recipe);

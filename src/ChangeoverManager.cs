@@ -73,7 +73,7 @@ namespace Cyretix.As.Oib.Client.CustomExtensions
         /// download resets it, so a second conveyor's download arriving later forces a new
         /// comparison.
         /// </summary>
-        private bool _processStepSetupIsFilterIsDone;
+        private bool _setupAnalysisDone;
 
         private readonly TimeSpan _changeoverIncompleteWarningTimespan;
         private readonly TimeSpan _changeoverIncompleteRepeatWarningTimespan;
@@ -282,13 +282,12 @@ namespace Cyretix.As.Oib.Client.CustomExtensions
 
             PackagingUnit spliceUnit = packagingUnit.SplicedPackagingUnit;
             if (spliceUnit == null)
-                line += string.Format("-,-");
+                line += "-,-";
             else
             {
                 line += string.Format("{0},", spliceUnit.UID);
-                spliceUnit = packagingUnit.SplicedPackagingUnit;
                 if (spliceUnit.SplicedPackagingUnit == null)
-                    line += string.Format("-");
+                    line += "-";
                 else
                     line += string.Format(spliceUnit.SplicedPackagingUnit.UID);
             }
@@ -476,7 +475,7 @@ namespace Cyretix.As.Oib.Client.CustomExtensions
                     // The 20 second window in OnTimer counts from the latest accepted download on
                     // either conveyor.
                     _lastDownloadStart = DateTime.Now;
-                    _processStepSetupIsFilterIsDone = false;
+                    _setupAnalysisDone = false;
                     // Listeners see the conveyor flagged as in progress at once, before the next
                     // timer tick.
                     OnChangeoverStateChanged();
@@ -626,7 +625,7 @@ namespace Cyretix.As.Oib.Client.CustomExtensions
                                         ProductionScheduleDisplayName = downloadData.LastDownloadRecipeData1.ProductionScheduleDisplayName,
                                         ProductionScheduleElement = productionScheduleElement,
                                         RecipeFullName = downloadData.LastDownloadRecipeData1.RecipeDisplayPath,
-                                        StationIdentity = (_line.StationInLines[0].Station).Identity,
+                                        StationIdentity = _line.StationInLines[0].Station.Identity,
                                         DownloadTime = downloadData.LastDownloadRecipeData1.DownloadTimeStamp,
                                         IsRightLane = true,
                                         LineJobGuid = downloadData.LastDownloadRecipeData1.LineJobGUID
@@ -673,7 +672,7 @@ namespace Cyretix.As.Oib.Client.CustomExtensions
                                         ProductionScheduleDisplayName = downloadData.LastDownloadRecipeData2.ProductionScheduleDisplayName,
                                         ProductionScheduleElement = productionScheduleElement,
                                         RecipeFullName = downloadData.LastDownloadRecipeData2.RecipeDisplayPath,
-                                        StationIdentity = (_line.StationInLines[0].Station).Identity,
+                                        StationIdentity = _line.StationInLines[0].Station.Identity,
                                         DownloadTime = downloadData.LastDownloadRecipeData2.DownloadTimeStamp,
                                         IsRightLane = false,
                                         LineJobGuid = downloadData.LastDownloadRecipeData2.LineJobGUID
@@ -739,7 +738,7 @@ namespace Cyretix.As.Oib.Client.CustomExtensions
                     if (_recipeSecifiedForStationEventArgsInProgressRight == null && _recipeSecifiedForStationEventArgsInProgressLeft == null)
                         return;
 
-                    if (!_processStepSetupIsFilterIsDone)
+                    if (!_setupAnalysisDone)
                     {
                         Log.Inf("Changeover Manager: Changeover in progress - Setup analysis to be done.");
 
@@ -777,35 +776,35 @@ namespace Cyretix.As.Oib.Client.CustomExtensions
                                 // The left conveyor's download time wins when both conveyors are
                                 // in progress.
                                 stationContext.ChangeoverStarted = _recipeSecifiedForStationEventArgsInProgressLeft != null ? _recipeSecifiedForStationEventArgsInProgressLeft.DownloadTime : _recipeSecifiedForStationEventArgsInProgressRight.DownloadTime;
-                                Dictionary<string, int> objkey;
-                                recipeStationSetupIndexes.TryGetValue(sil.Station.OID, out objkey);
+                                Dictionary<string, int> recipeSetupIndex;
+                                recipeStationSetupIndexes.TryGetValue(sil.Station.OID, out recipeSetupIndex);
                                 // A station whose computed component setup differs from the one
                                 // last seen must send a New Setup Active report before the
                                 // changeover is complete. Unchanged stations need none.
-                                if (!SetupHelper.AreComponenteSetupsEqual(stationContext.SetupIndex, objkey))
+                                if (!SetupHelper.AreComponenteSetupsEqual(stationContext.SetupIndex, recipeSetupIndex))
                                 {
                                     Log.Inf("Station setup for station '{0}' has changed and a New Setup Active event from setup center is now expected.", sil.Station.FullPath);
                                     stationContext.HasSetupContentChanged = true;
-                                    stationContext.SetupIndex = objkey;
+                                    stationContext.SetupIndex = recipeSetupIndex;
                                 }
                                 else
                                 {
                                     stationContext.HasSetupContentChanged = false;
                                 }
                             }
-                            _processStepSetupIsFilterIsDone = true;
+                            _setupAnalysisDone = true;
                          }
    
                     }
 
                     //Check the required changeover events have happend with all stations
-                    if (_processStepSetupIsFilterIsDone)
+                    if (_setupAnalysisDone)
                     {
                         //Have we got all required signals to start comparing?
                         var allReceived = true;
-                        // Despite its name, this ends up as the latest ChangeoverStarted among
-                        // waiting stations. The hang-up warning counts from that time.
-                        var earliestMissingSignal = DateTime.MinValue;
+                        // The latest ChangeoverStarted among waiting stations. The hang-up
+                        // warning counts from that time.
+                        var latestMissingSignal = DateTime.MinValue;
 
                         foreach (var stationContext in _stationContexts.Values)
                         {
@@ -824,9 +823,9 @@ namespace Cyretix.As.Oib.Client.CustomExtensions
                             {
                                 Log.Inf("Changeover Manager: Status station '{0}': WAIT (waiting for new setup active event). Last DNL:'{1}'. Last NSA:'{2}'", stationContext.Station.Name, stationContext.ChangeoverStarted.ToString("yyyy.MM.dd HH:mm:ss"), newSetupTimestamp.ToString("yyyy.MM.dd HH:mm:ss"));
                                 allReceived = false;
-                                if (earliestMissingSignal < stationContext.ChangeoverStarted)
+                                if (latestMissingSignal < stationContext.ChangeoverStarted)
                                 {
-                                    earliestMissingSignal = stationContext.ChangeoverStarted;
+                                    latestMissingSignal = stationContext.ChangeoverStarted;
                                 }
                             }
                             else
@@ -838,7 +837,7 @@ namespace Cyretix.As.Oib.Client.CustomExtensions
                         if (!allReceived)
                         {
                             //No all stations had new setup active events received and have confirmed or denied that the setup does not need to be updated
-                            if (DateTime.Now.Subtract(earliestMissingSignal) > _changeoverIncompleteWarningTimespan)
+                            if (DateTime.Now.Subtract(latestMissingSignal) > _changeoverIncompleteWarningTimespan)
                             {
                                 // Warnings repeat at most once per repeat interval, however long
                                 // the changeover stays incomplete.
@@ -846,7 +845,7 @@ namespace Cyretix.As.Oib.Client.CustomExtensions
                                 {
                                     try
                                     {
-                                        _notificationManager.ChangeoverDetectionHangup(DateTime.Now.Subtract(earliestMissingSignal));
+                                        _notificationManager.ChangeoverDetectionHangup(DateTime.Now.Subtract(latestMissingSignal));
                                     }
                                     catch (Exception ex)
                                     {
@@ -976,7 +975,7 @@ namespace Cyretix.As.Oib.Client.CustomExtensions
             foreach (RecipeSecifiedForStationEventArgs recipeSecifiedForStationEventArgsInProgress in recipeSecifiedForStationEventArgsInProgressList)
             {
                 info += $"Board: {recipeSecifiedForStationEventArgsInProgress.ProductionScheduleElement.Recipe.BoardElements[0].Board.FullPath} (Side: {recipeSecifiedForStationEventArgsInProgress.ProductionScheduleElement.Recipe.BoardElements[0].BoardSideProduced} Conveyor: {(recipeSecifiedForStationEventArgsInProgress.IsRightLane ? "Right" : "Left")}){Environment.NewLine}";
-                var nfo = new ConveyorInfo
+                var conveyorInfo = new ConveyorInfo
                 {
                     LineJobGuid = recipeSecifiedForStationEventArgsInProgress.LineJobGuid,
                     OrderId = recipeSecifiedForStationEventArgsInProgress.ProductionScheduleElement.OrderID,
@@ -987,17 +986,17 @@ namespace Cyretix.As.Oib.Client.CustomExtensions
                 
                 if (recipeSecifiedForStationEventArgsInProgress.IsRightLane)
                 {
-                    result.ConveyorInfoRight = nfo;
+                    result.ConveyorInfoRight = conveyorInfo;
                 }
                 else
                 {
-                    result.ConveyorInfoLeft = nfo;
+                    result.ConveyorInfoLeft = conveyorInfo;
                 }
 
                 //Special Case: 2-in-1-Machines
                 if (recipeSecifiedForStationEventArgsInProgress.ProductionScheduleElement.Recipe.Board2Elements.Count > 0)
                 {
-                    info += $"Board: {recipeSecifiedForStationEventArgsInProgress.ProductionScheduleElement.Recipe.Board2Elements[0].Board.FullPath} (Side: {recipeSecifiedForStationEventArgsInProgress.ProductionScheduleElement.Recipe.Board2Elements[0].BoardSideProduced} Conveyor: {("Left")}){Environment.NewLine}";
+                    info += $"Board: {recipeSecifiedForStationEventArgsInProgress.ProductionScheduleElement.Recipe.Board2Elements[0].Board.FullPath} (Side: {recipeSecifiedForStationEventArgsInProgress.ProductionScheduleElement.Recipe.Board2Elements[0].BoardSideProduced} Conveyor: Left){Environment.NewLine}";
                     result.ConveyorInfoLeft = new ConveyorInfo
                     {
                         LineJobGuid = recipeSecifiedForStationEventArgsInProgress.LineJobGuid,
@@ -1010,7 +1009,7 @@ namespace Cyretix.As.Oib.Client.CustomExtensions
                 }
             }
 
-            info += string.Format("Station,Location,Track,Tower,Level,Division,Component,Refdes" + Environment.NewLine);
+            info += "Station,Location,Track,Tower,Level,Division,Component,Refdes" + Environment.NewLine;
 
             //Query the setup of all stations to fill the component dictionary
             foreach (var sil in _line.StationInLines)
@@ -1033,8 +1032,7 @@ namespace Cyretix.As.Oib.Client.CustomExtensions
             {
                 //We generate a setup center log file
                 string changeoverLog = string.Empty;
-                changeoverLog += string.Format(
-                                               @"Time,State,Station,Location,Track,Tower,Level,Division,Component,Refdes,Packaging1,Packaging2,Packaging3"+ Environment.NewLine);
+                changeoverLog += "Time,State,Station,Location,Track,Tower,Level,Division,Component,Refdes,Packaging1,Packaging2,Packaging3" + Environment.NewLine;
                 //Generate a list of all components from both recipies
                 // The map is filled before it replaces the last one, so a material move handled
                 // meanwhile on the event thread reads a complete map.
@@ -1077,14 +1075,14 @@ namespace Cyretix.As.Oib.Client.CustomExtensions
                             //We dump an area dump for completnes... (not required to find slots
                             if (stationLocation.Table != null)
                             {
-                                var reftoks = new List<int>();
-                                reftoks.AddRange(stationLocation.Table.TrackAreas.Keys);
+                                var trackAreaKeys = new List<int>();
+                                trackAreaKeys.AddRange(stationLocation.Table.TrackAreas.Keys);
                                 // Track areas are sorted by key so rows come out in track order.
-                                reftoks.Sort();
+                                trackAreaKeys.Sort();
 
-                                foreach (var reftok in reftoks)
+                                foreach (var trackAreaKey in trackAreaKeys)
                                 {
-                                    var area = stationLocation.Table.TrackAreas[reftok];
+                                    var area = stationLocation.Table.TrackAreas[trackAreaKey];
                                     if (area.Feeder != null)
                                     {
                                         if (area.Feeder.IFeederType.Species == FeederSpecies.Tape)
@@ -1112,7 +1110,7 @@ namespace Cyretix.As.Oib.Client.CustomExtensions
                                             //Check the reserve setup in the feeder - do we want to search slots here?
                                             var linearFeeder = area.Feeder as LinearFeeder;
 
-                                            Debug.Assert(linearFeeder != null, "tapeFeeder != null");
+                                            Debug.Assert(linearFeeder != null, "linearFeeder != null");
                                             var reserveIndex = 0;
                                             foreach (var linearReserveType in linearFeeder.Type.LinearFixedReserves)
                                             {
@@ -1129,20 +1127,20 @@ namespace Cyretix.As.Oib.Client.CustomExtensions
                                             //Check the reserve setup in the feeder - do we want to search slots here?
                                             var trayFeeder = area.Feeder as TrayFeeder;
 
-                                            Debug.Assert(trayFeeder != null, "tapeFeeder != null");
-                                            for (int towerIndex = 0; towerIndex < trayFeeder.Carriers.Count; towerIndex++)
+                                            Debug.Assert(trayFeeder != null, "trayFeeder != null");
+                                            for (int carrierIndex = 0; carrierIndex < trayFeeder.Carriers.Count; carrierIndex++)
                                             {
-                                                var carrier = trayFeeder.Carriers[towerIndex];
+                                                var carrier = trayFeeder.Carriers[carrierIndex];
                                                 var reserveIndex = 0;
-                                                foreach (var tapeReserveType in carrier.TrayReserves)
+                                                foreach (var trayReserve in carrier.TrayReserves)
                                                 {
                                                     reserveIndex++;
-                                                    if (tapeReserveType.Component != null)
+                                                    if (trayReserve.Component != null)
                                                     {
                                                         // Tray rows mark the tower as a WPC when there is
                                                         // more than one carrier, otherwise as a manual tray.
                                                         // Level is the 1-based carrier index.
-                                                        info += string.Format("{0},{1},{2},{3},{4},{5},{6},{7}" + Environment.NewLine, station.Station.Name, machineLocationId, area.StartTrack, trayFeeder.Carriers.Count > 1 ? "1 [WPC]" : "- [Manual Tray]", (towerIndex + 1).ToString(CultureInfo.InvariantCulture), reserveIndex, tapeReserveType.Component.Name, GetRefdes(tapeReserveType.Component.Name));
+                                                        info += string.Format("{0},{1},{2},{3},{4},{5},{6},{7}" + Environment.NewLine, station.Station.Name, machineLocationId, area.StartTrack, trayFeeder.Carriers.Count > 1 ? "1 [WPC]" : "- [Manual Tray]", (carrierIndex + 1).ToString(CultureInfo.InvariantCulture), reserveIndex, trayReserve.Component.Name, GetRefdes(trayReserve.Component.Name));
                                                     }
                                                 }
                                             }
@@ -1152,19 +1150,19 @@ namespace Cyretix.As.Oib.Client.CustomExtensions
                                             //Check the reserve setup in the feeder - do we want to search slots here?
                                             var matrixTrayFeeder = area.Feeder as MatrixTrayFeeder;
 
-                                            Debug.Assert(matrixTrayFeeder != null, "tapeFeeder != null");
+                                            Debug.Assert(matrixTrayFeeder != null, "matrixTrayFeeder != null");
                                             for (var carrierIndex = 0; carrierIndex < matrixTrayFeeder.Tower1Carriers.Count; carrierIndex++)
                                             {
                                                 var carrier = matrixTrayFeeder.Tower1Carriers[carrierIndex];
                                                 var reserveIndex = 0;
-                                                foreach (var tapeReserveType in carrier.TrayReserves)
+                                                foreach (var trayReserve in carrier.TrayReserves)
                                                 {
                                                     reserveIndex++;
-                                                    if (tapeReserveType.Component != null)
+                                                    if (trayReserve.Component != null)
                                                     {
                                                         // Matrix tray rows use tower 1 or 2 and a 1-based
                                                         // carrier as level.
-                                                        info += string.Format("{0},{1},{2},{3},{4},{5},{6},{7}" + Environment.NewLine, station.Station.Name, machineLocationId, area.StartTrack, 1, (carrierIndex + 1).ToString(CultureInfo.InvariantCulture), reserveIndex, tapeReserveType.Component.Name, GetRefdes(tapeReserveType.Component.Name));
+                                                        info += string.Format("{0},{1},{2},{3},{4},{5},{6},{7}" + Environment.NewLine, station.Station.Name, machineLocationId, area.StartTrack, 1, (carrierIndex + 1).ToString(CultureInfo.InvariantCulture), reserveIndex, trayReserve.Component.Name, GetRefdes(trayReserve.Component.Name));
                                                     }
                                                 }
                                             }
@@ -1172,12 +1170,12 @@ namespace Cyretix.As.Oib.Client.CustomExtensions
                                             {
                                                 var carrier = matrixTrayFeeder.Tower2Carriers[carrierIndex];
                                                 var reserveIndex = 0;
-                                                foreach (var tapeReserveType in carrier.TrayReserves)
+                                                foreach (var trayReserve in carrier.TrayReserves)
                                                 {
                                                     reserveIndex++;
-                                                    if (tapeReserveType.Component != null)
+                                                    if (trayReserve.Component != null)
                                                     {
-                                                        info += string.Format("{0},{1},{2},{3},{4},{5},{6},{7}" + Environment.NewLine, station.Station.Name, machineLocationId, area.StartTrack, 2, (carrierIndex + 1).ToString(CultureInfo.InvariantCulture), reserveIndex, tapeReserveType.Component.Name, GetRefdes(tapeReserveType.Component.Name));
+                                                        info += string.Format("{0},{1},{2},{3},{4},{5},{6},{7}" + Environment.NewLine, station.Station.Name, machineLocationId, area.StartTrack, 2, (carrierIndex + 1).ToString(CultureInfo.InvariantCulture), reserveIndex, trayReserve.Component.Name, GetRefdes(trayReserve.Component.Name));
                                                     }
                                                 }
                                             }
@@ -1190,10 +1188,10 @@ namespace Cyretix.As.Oib.Client.CustomExtensions
                 }
 
                 
-                info += string.Format(@"Part number List:" + Environment.NewLine);
+                info += "Part number List:" + Environment.NewLine;
                 foreach (string componentName in _lastChangeoverComponentNameRefMap.Keys)
                 {
-                    info += string.Format(@"{0}" + Environment.NewLine, componentName);
+                    info += componentName + Environment.NewLine;
                 }
 
                 foreach (var machineSetup in result.MachineSetups)

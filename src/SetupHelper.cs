@@ -105,7 +105,7 @@ namespace Cyretix.As.Oib.Client.CustomExtensions
                     {
                         throw new ApplicationException("stationLocation.Location is null");
                     }
-                    var department = stationLocation.Location.MCLocationID;
+                    var machineLocationId = stationLocation.Location.MCLocationID;
 
                     if (stationLocation.Table.TrackAreas == null)
                     {
@@ -161,7 +161,7 @@ namespace Cyretix.As.Oib.Client.CustomExtensions
                                                 // Dictionary.Add throws on a duplicate key, for
                                                 // instance if two feeders share a StartTrack on the
                                                 // same location with overlapping divisions.
-                                                result.Add(GetKey(department, trackArea.StartTrack, divTape, 0, 0),
+                                                result.Add(GetKey(machineLocationId, trackArea.StartTrack, divTape, 0, 0),
                                                             reserveTape.Component.OID);
                                             }
                                         }
@@ -197,7 +197,7 @@ namespace Cyretix.As.Oib.Client.CustomExtensions
                                             {
                                                 if (filteredComponents == null || filteredComponents.ContainsKey(linearReserve.Component))
                                                 {
-                                                    result.Add(GetKey(department, trackArea.StartTrack, divLin, 0, 0),
+                                                    result.Add(GetKey(machineLocationId, trackArea.StartTrack, divLin, 0, 0),
                                                                 linearReserve.Component.OID);
                                                 }
                                             }
@@ -243,7 +243,7 @@ namespace Cyretix.As.Oib.Client.CustomExtensions
                                             {
                                                 if (filteredComponents == null || filteredComponents.ContainsKey(reserveTray.Component))
                                                 {
-                                                    result.Add(GetKey(department, trackArea.StartTrack, divTray, 0, i + 1), reserveTray.Component.OID);
+                                                    result.Add(GetKey(machineLocationId, trackArea.StartTrack, divTray, 0, i + 1), reserveTray.Component.OID);
                                                 }
                                             }
                                         }
@@ -272,13 +272,8 @@ namespace Cyretix.As.Oib.Client.CustomExtensions
                                         throw new ApplicationException("feeder.Tower2Carriers is null");
                                     }
 
-                                    // divCarrier is counted but never used in a key; the level
-                                    // comes from i + 1 instead.
-                                    int divCarrier = 0;
                                     for (int i = 0; i < mTrayFeeder.Tower1Carriers.Count; i++)
                                     {
-                                        divCarrier++;
-
                                         var tower1Carrier = mTrayFeeder.Tower1Carriers[i];
                                         int divMTray = 0;
 
@@ -299,17 +294,14 @@ namespace Cyretix.As.Oib.Client.CustomExtensions
                                                     // field, so the same carrier and division on the two
                                                     // towers give different keys, for example
                                                     // "3_12_1_1_4" and "3_12_1_2_4".
-                                                    result.Add(GetKey(department, trackArea.StartTrack, divMTray, 1, i+1), reserveTower1.Component.OID);
+                                                    result.Add(GetKey(machineLocationId, trackArea.StartTrack, divMTray, 1, i+1), reserveTower1.Component.OID);
                                                 }
                                             }
                                         }
                                     }
 
-                                    divCarrier = 0;
                                     for (int i = 0; i < mTrayFeeder.Tower2Carriers.Count; i++)
                                     {
-                                        divCarrier++;
-
                                         var tower2Carrier = mTrayFeeder.Tower2Carriers[i];
                                         int divMTray = 0;
 
@@ -326,7 +318,7 @@ namespace Cyretix.As.Oib.Client.CustomExtensions
                                             {
                                                 if (filteredComponents == null || filteredComponents.ContainsKey(reserveTower2.Component))
                                                 {
-                                                    result.Add(GetKey(department, trackArea.StartTrack, divMTray, 2, i + 1), reserveTower2.Component.OID);
+                                                    result.Add(GetKey(machineLocationId, trackArea.StartTrack, divMTray, 2, i + 1), reserveTower2.Component.OID);
                                                 }
                                             }
                                         }
